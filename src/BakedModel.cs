@@ -27,8 +27,9 @@ namespace GalteVik
                 using (var file = File.OpenRead(path))
                 using (var reader = new BinaryReader(file, Encoding.UTF8))
                 {
-                    // The header is the 8 ASCII bytes "OBLARIX" followed by format version 1.
-                    if (Encoding.ASCII.GetString(Bytes(reader, 8)) != "OBLARIX" || reader.ReadInt32() != 1)
+                    // The 8-byte header is the ASCII letters "OBLARIX" and one zero byte, followed by format
+                    // version 1.
+                    if (Encoding.ASCII.GetString(Bytes(reader, 8)) != "OBLARIX\0" || reader.ReadInt32() != 1)
                     {
                         throw new InvalidDataException("Unsupported Elranex model data.");
                     }

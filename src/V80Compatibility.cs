@@ -68,7 +68,7 @@ namespace GalteVik
                 {
                     // Removes any target already patched, so neither method runs with only half
                     // the fix; applied stays false, so a later call can retry.
-                    harmony.UnpatchSelf();
+                    harmony.UnpatchAll(HarmonyId);
                     throw;
                 }
             }
