@@ -40,7 +40,7 @@ public class PluginTests
     [Fact]
     public void GivesElranexToTheConfiguredPlayerOnly()
     {
-        var players = Lobby.Start("76561199000000001", First, Second);
+        var players = Lobby.Start("76561199000000001\n[Appearance]\nScale = 1.5\nRemoveHelmet = true", First, Second);
         Host.Run(1.5f);
         Assert.True(ModelReplacementAPI.GetPlayerModelReplacement(players[0], out var replacement));
         Assert.IsType<ElranexBodyReplacement>(replacement);
@@ -49,6 +49,9 @@ public class PluginTests
         Assert.All(replacement.replacementModel.GetComponentsInChildren<Renderer>(true), renderer => Assert.True(renderer.enabled));
         Assert.All(OblaRixPlugin.Instance.Template.GetComponentsInChildren<Renderer>(true), renderer => Assert.False(renderer.enabled));
         Assert.NotEmpty(OblaRixPlugin.Instance.Template.GetComponentsInChildren<RotationOffset>(true));
+        var builder = OblaRixPlugin.Instance.Template.GetComponent<OffsetBuilder>();
+        Assert.True(builder.RemoveHelmet && !builder.GenerateViewModel && builder.rootPositionOffset.y != 0f);
+        Assert.Equal(1.5f, replacement.replacementModel.transform.localScale.y);
         Assert.Equal(1, Lobby.Count("Applied Elranex to Player1 (76561199000000001)."));
         Assert.Equal(1, Lobby.Count("Player Player1 (76561199000000001): Elranex is already assigned."));
     }

@@ -19,33 +19,25 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
+    /// <summary>
+    /// The loader's load order and version checks are not rebuilt; the host adds the plug-ins in order.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.MinimumDependencyVersion = MinimumDependencyVersion;
-        }
-
-        public string DependencyGUID { get; }
-        public string MinimumDependencyVersion { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInIncompatibility : Attribute
     {
-        public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; }
-
-        public string IncompatibilityGUID { get; }
+        public BepInIncompatibility(string IncompatibilityGUID) { }
     }
 
     public sealed class PluginInfo

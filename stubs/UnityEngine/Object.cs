@@ -257,12 +257,12 @@ namespace UnityEngine
 
         /// <summary>
         /// The host's frame: moves unscaled time on, then calls LateUpdate on each enabled
-        /// behaviour of an active GameObject.
+        /// MonoBehaviour of an active GameObject.
         /// </summary>
         public static void RunFrame(float unscaledDeltaTime)
         {
             unscaledTime += unscaledDeltaTime;
-            foreach (var behaviour in Object.FindObjectsOfType<Behaviour>(false))
+            foreach (var behaviour in Object.FindObjectsOfType<MonoBehaviour>(false))
                 if (behaviour != null && behaviour.enabled) behaviour.Send("LateUpdate");
         }
     }
