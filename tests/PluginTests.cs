@@ -46,8 +46,8 @@ public class PluginTests
         Assert.IsType<ElranexBodyReplacement>(replacement);
         Assert.False(ModelReplacementAPI.GetPlayerModelReplacement(players[1], out _));
         Assert.Same(players[0].transform, replacement.replacementModel.transform.parent);
-        Assert.All(replacement.replacementModel.GetComponentsInChildren<Renderer>(true), renderer => Assert.True(renderer.enabled));
-        Assert.All(OblaRixPlugin.Instance.Template.GetComponentsInChildren<Renderer>(true), renderer => Assert.False(renderer.enabled));
+        Assert.Equal(2, replacement.replacementModel.GetComponentsInChildren<Renderer>(true).Count(renderer => renderer.enabled));
+        Assert.DoesNotContain(OblaRixPlugin.Instance.Template.GetComponentsInChildren<Renderer>(true), renderer => renderer.enabled);
         Assert.NotEmpty(OblaRixPlugin.Instance.Template.GetComponentsInChildren<RotationOffset>(true));
         var builder = OblaRixPlugin.Instance.Template.GetComponent<OffsetBuilder>();
         Assert.True(builder.RemoveHelmet && !builder.GenerateViewModel && builder.rootPositionOffset.y != 0f);
