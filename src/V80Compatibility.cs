@@ -143,7 +143,7 @@ namespace GalteVik
                      "ModelReplacement.Patches.LocateHeldObjectsOnModelReplacementPatch" &&
                      __originalMethod.Name == "LateUpdatePatch")
             {
-                // ((PlayerControllerB)val.playerHeldBy).ItemSlots[((PlayerControllerB)val.playerHeldBy).currentItemSlot]
+                // __instance.playerHeldBy.ItemSlots[__instance.playerHeldBy.currentItemSlot]
                 end = start + 5;
                 // Expected sequence: ldfld ItemSlots, ldarg.0, ldind.ref, ldfld playerHeldBy,
                 // ldfld currentItemSlot, ldelem.ref.
