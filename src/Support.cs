@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using ModelReplacement;
 using ModelReplacement.AvatarBodyUpdater;
 using UnityEngine;
@@ -31,7 +33,7 @@ namespace GalteVik
         /// </summary>
         protected override void AddModelScripts() { foreach (var renderer in replacementModel.GetComponentsInChildren<Renderer>(true)) renderer.enabled = true; }
 
-        protected override UnityEngine.GameObject LoadAssetsAndReturnModel()
+        protected override GameObject LoadAssetsAndReturnModel()
         {
             var plugin = OblaRixPlugin.Instance;
             // Throws instead of returning null. Scans only request assignment after Template is
@@ -58,12 +60,12 @@ namespace GalteVik
             var all = animator.gameObject.GetComponentsInChildren<Transform>(true);
             foreach (var bone in animator.avatar.humanDescription.skeleton)
             {
-                var transform = System.Linq.Enumerable.FirstOrDefault(all, value => value.name == bone.name);
+                var transform = all.FirstOrDefault(value => value.name == bone.name);
                 if (transform != null) transform.localRotation = bone.rotation;
             }
             var reference = ReferencePose.GetRotations();
             // Copied so the spine remaps below leave the base class's modelToAvatarBone untouched.
-            var map = new System.Collections.Generic.Dictionary<string, HumanBodyBones>(modelToAvatarBone, StringComparer.Ordinal);
+            var map = new Dictionary<string, HumanBodyBones>(modelToAvatarBone, StringComparer.Ordinal);
             // With an UpperChest bone, spine.002 drives Chest and spine.003 drives UpperChest;
             // without one, spine.003 alone maps to Chest.
             bool hasSpine2 = animator.GetBoneTransform(HumanBodyBones.UpperChest) != null;
@@ -140,8 +142,8 @@ namespace GalteVik
         /// Keys are compared ordinally against the names used in ElranexRig.Apply. Each call builds a
         /// new dictionary.
         /// </summary>
-        internal static System.Collections.Generic.Dictionary<string, Quaternion> GetRotations() =>
-            new System.Collections.Generic.Dictionary<string, Quaternion>(StringComparer.Ordinal)
+        internal static Dictionary<string, Quaternion> GetRotations() =>
+            new Dictionary<string, Quaternion>(StringComparer.Ordinal)
             {
                 { "spine", new Quaternion(0.12639649f, -0.00000023650632f, -0.000000030135297f, 0.9919798f) },
                 { "spine.001", new Quaternion(0.095710926f, -0.000000118662f, -0.000000011409663f, 0.9954092f) },
