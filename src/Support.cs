@@ -68,9 +68,9 @@ namespace GalteVik
             var map = new Dictionary<string, HumanBodyBones>(modelToAvatarBone, StringComparer.Ordinal);
             // With an UpperChest bone, spine.002 drives Chest and spine.003 drives UpperChest;
             // without one, spine.003 alone maps to Chest.
-            bool hasSpine2 = animator.GetBoneTransform(HumanBodyBones.UpperChest) != null;
-            if (hasSpine2) map["spine.002"] = HumanBodyBones.Chest;
-            map["spine.003"] = hasSpine2 ? HumanBodyBones.UpperChest : HumanBodyBones.Chest;
+            bool hasUpperChest = animator.GetBoneTransform(HumanBodyBones.UpperChest) != null;
+            if (hasUpperChest) map["spine.002"] = HumanBodyBones.Chest;
+            map["spine.003"] = hasUpperChest ? HumanBodyBones.UpperChest : HumanBodyBones.Chest;
             foreach (var entry in map)
             {
                 var transform = animator.GetBoneTransform(entry.Value);
