@@ -229,7 +229,7 @@ namespace GalteVik
                         mesh.name = meshName;
                         // Up to 100000 vertices are allowed, and more than 65535 need 32-bit
                         // indices. For example, 70000 vertices use UInt32.
-                        mesh.indexFormat = vertexCount > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
+                        mesh.indexFormat = vertexCount > ushort.MaxValue ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
                         mesh.vertices = vertices;
                         mesh.normals = normals;
                         mesh.uv = uv;
